@@ -1,0 +1,5 @@
+namespace Evdelin {
+	/// <summary>Link that a <see cref="ValideRefering"/> points to.</summary>
+	sealed class ValideLink {
+	}
+}

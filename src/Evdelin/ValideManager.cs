@@ -1,0 +1,5 @@
+namespace Evdelin {
+	sealed class ValideManager {
+		internal enum Severity { LACK, RDFS, SCHEMATRON, OTHER }
+	}
+}
