@@ -61,12 +61,11 @@ namespace Commons.Xml.Relaxng.Html
                                     : null);
                     });
                 case "IDREFS":
-                    // The pattern passes only when at least one non-whitespace character is
-                    // followed by whitespace and by one more non-whitespace character at the end,
-                    // as in "a b".
+                    // The pattern passes when the value holds at least one non-whitespace
+                    // character, as in "a" or "a b".
                     return CacheDatatype(name, text =>
                     {
-                        return Regex.Match(text, @"\S\s+\S$", RegexOptions.IgnoreCase).Success ? null
+                        return Regex.Match(text, @"\S", RegexOptions.IgnoreCase).Success ? null
                                 : "An IDREFS value must contain at least one non-whitespace character.";
                     });
                 case "iri":
@@ -142,9 +141,8 @@ namespace Commons.Xml.Relaxng.Html
                     // Empty names pass; any other name must not start with an underscore.
                     return CacheDatatype(name, text => String.IsNullOrEmpty(text) || !text.StartsWith("_") ? null : "Browsing context name started with the underscore.");
                 case "browsing-context-or-keyword":
-                    // The alternatives are not grouped under the anchors, so any value containing
-                    // a character other than '_' can match.
-                    return CacheDatatype(name, text => Regex.Match(text, @"^()|_(?:blank|self|top|parent)|[^_].*$", RegexOptions.IgnoreCase).Success ? null : "Reserved keyword '" + text + "' used.");
+                    // Empty names, the four keywords and names that do not start with '_' pass.
+                    return CacheDatatype(name, text => Regex.Match(text, @"^(|_(?:blank|self|top|parent)|[^_].*)$", RegexOptions.IgnoreCase).Success ? null : "Reserved keyword '" + text + "' used.");
                 case "hash-name":
                     return CacheDatatype(name, text => text.StartsWith("#") ? null : "A hash-name reference must start with #");
                 case "integer":
@@ -158,14 +156,14 @@ namespace Commons.Xml.Relaxng.Html
                 case "float":
                     return CacheDatatype(name, text => Regex.Match(text, @"^-?((\.\d+)|(\d+(\.\d*)?))$", RegexOptions.None).Success ? null : "'" + text + "' is not a valid " + name + " number.");
                 case "float-non-negative":
-                    return CacheDatatype(name, text => Regex.Match(text, @"^\.\d+|\d+(\.\d*)?$", RegexOptions.None).Success ? null : "'" + text + "' is not a valid " + name + " number.");
+                    return CacheDatatype(name, text => Regex.Match(text, @"^(\.\d+|\d+(\.\d*)?)$", RegexOptions.None).Success ? null : "'" + text + "' is not a valid " + name + " number.");
                 case "float-positive":
                     // Accepts "0.5" and "3." but rejects "0" and "0.0".
                     return CacheDatatype(name, text => Regex.Match(text, @"^0*((\.0*[1-9]\d*)|([1-9]\d*(\.\d*)?))$", RegexOptions.None).Success ? null : "'" + text + "' is not a valid " + name + " number.");
                 case "float-exp":
                     return CacheDatatype(name, text => Regex.Match(text, @"^-?\d+(\.\d+)?(e-?\d+)?$", RegexOptions.None).Success ? null : "'" + text + "' is not a valid " + name + " number.");
                 case "float-exp-positive":
-                    return CacheDatatype(name, text => Regex.Match(text, @"^0*[1-9]\d*(\.\d+)?|(\d+(\.0*[1-9]\d*)?)(e-?\d+)?$", RegexOptions.None).Success ? null : "'" + text + "' is not a valid " + name + " number.");
+                    return CacheDatatype(name, text => Regex.Match(text, @"^(0*[1-9]\d*(\.\d+)?|(\d+(\.0*[1-9]\d*)?)(e-?\d+)?)$", RegexOptions.None).Success ? null : "'" + text + "' is not a valid " + name + " number.");
                 case "circle":
                     return CacheDatatype(name, text => Regex.Match(text, @"^-?\d+,-?\d+,\d+$", RegexOptions.None).Success ? null : "'" + text + "' is not a valid " + name + " number.");
                 case "rectangle":
