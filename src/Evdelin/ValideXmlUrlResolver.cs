@@ -36,7 +36,7 @@ namespace Evdelin {
 					return DownloadSchema(CacheOriginalAddress(local), local);
 				}
 			} else if (relativeUri.StartsWith("http://") || relativeUri.StartsWith("https://")) {
-				string fileName= rootCache+EscapeFilename(relativeUri.Substring(relativeUri.IndexOf("://")+"://".Length));
+				string fileName= rootCache+EscapeFilename(new Uri(relativeUri).AbsoluteUri.Substring(relativeUri.IndexOf("://")+"://".Length));
 				if (Path.GetFileName(fileName) == "") {
 					fileName= fileName+"default.evdelin.xml";
 				}
@@ -96,7 +96,7 @@ namespace Evdelin {
 		}
 		internal Uri ResolveRdfs(string relativeUri, string precompile) {
 			if (relativeUri.StartsWith("http://")) {
-				string fileNameCompiled= rootCacheCompiled+Uri.UnescapeDataString(relativeUri.Substring("http://".Length).Replace('/','\\'));
+				string fileNameCompiled= rootCacheCompiled+Uri.UnescapeDataString(new Uri(relativeUri).AbsoluteUri.Substring("http://".Length).Replace('/','\\'));
 				if (Path.GetFileName(fileNameCompiled) == "") {
 					fileNameCompiled= fileNameCompiled+"default.evdelin.xsd";
 				} else {
@@ -105,7 +105,7 @@ namespace Evdelin {
 				if (File.Exists(fileNameCompiled)) {
 					return new Uri(fileNameCompiled);
 				}
-				string fileName= rootCache+Uri.UnescapeDataString(relativeUri.Substring("http://".Length));
+				string fileName= rootCache+EscapeFilename(new Uri(relativeUri).AbsoluteUri.Substring("http://".Length));
 				if (Path.GetFileName(fileName) == "") {
 					fileName= fileName+"default.evdelin.xml";
 				}
@@ -174,7 +174,7 @@ namespace Evdelin {
 
 		internal Uri ResolveSchematron(string relativeUri, string schematronImplementation, string precompile) {
 			if (relativeUri.StartsWith("http://")) {
-				string fileNameCompiled= rootCacheCompiled+Uri.UnescapeDataString(relativeUri.Substring("http://".Length).Replace('/','\\'));
+				string fileNameCompiled= rootCacheCompiled+Uri.UnescapeDataString(new Uri(relativeUri).AbsoluteUri.Substring("http://".Length).Replace('/','\\'));
 				if (Path.GetFileNameWithoutExtension(fileNameCompiled) == "") {
 					fileNameCompiled= fileNameCompiled+"default.evdelin.xsl";
 				} else {
@@ -183,7 +183,7 @@ namespace Evdelin {
 				if (File.Exists(fileNameCompiled)) {
 					return new Uri(fileNameCompiled);
 				}
-				string fileName= rootCache+Uri.UnescapeDataString(relativeUri.Substring("http://".Length));
+				string fileName= rootCache+EscapeFilename(new Uri(relativeUri).AbsoluteUri.Substring("http://".Length));
 				if (Path.GetFileName(fileName) == "") {
 					fileName= fileName+"default.evdelin.xml";
 				}

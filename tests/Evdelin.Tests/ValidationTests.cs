@@ -29,6 +29,7 @@ namespace Evdelin.Tests {
 				string error= document+" | DTD DTD line 3: The 'extra' element is not declared.";
 				Assert.Contains(error, Validate(form, document));
 				Assert.Contains(error, Validate(form, document));
+				Validate(form, server.Write("dotted.xml", "<!DOCTYPE doc SYSTEM \""+server.root+"a/../../../../"+Path.GetFileName(server.folder)+"/doc.dtd\">\n<doc/>", false));
 				Assert.Equal(new[] { "doc.dtd", "names.ent" }, server.requests);
 				Assert.True(File.Exists(Cache("http", dtd)));
 			}
