@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -20,7 +21,7 @@ namespace Commons.Xml.Relaxng.Html
         {
         }
 
-        private Dictionary<string, Html5DatatypeSimple> html5SimpleDatatypesCache = new Dictionary<string, Html5DatatypeSimple>();
+        private ConcurrentDictionary<string, Html5DatatypeSimple> html5SimpleDatatypesCache = new ConcurrentDictionary<string, Html5DatatypeSimple>();
 
         /// <summary>Acquire cached datatype.</summary>
         /// <param name="name">Datatype name.</param>
@@ -39,7 +40,7 @@ namespace Commons.Xml.Relaxng.Html
                     if (!html5SimpleDatatypesCache.TryGetValue(name, out newDatatype))
                     {
                         newDatatype = new Html5DatatypeSimple(name, simpleParse);
-                        html5SimpleDatatypesCache.Add(name, newDatatype);
+                        html5SimpleDatatypesCache.TryAdd(name, newDatatype);
                     }
                 }
             }
@@ -128,7 +129,7 @@ namespace Commons.Xml.Relaxng.Html
                 case "string-without-line-breaks":
                     return CacheDatatype(name, text => Regex.Match(text, @"^[^\x00-\x08\n\r]*$", RegexOptions.None).Success ? null : "'" + text + "' is not a valid " + name + ".");
                 case "keylabellist":
-                    return CacheDatatype(name, text => Regex.Match(text, @"^[\x22-\x7E]$", RegexOptions.IgnoreCase).Success ? null : "'" + text + "' is not a valid " + name + ".");
+                    return CacheDatatype(name, text => Regex.Match(text, @"^[\x22-\x7E](\s+[\x22-\x7E])*$", RegexOptions.IgnoreCase).Success ? null : "'" + text + "' is not a valid " + name + ".");
                 case "a-rel":
                     return CacheDatatype(name, text => Regex.Match(text, @"^[a-z_.:/# 0-9-]{2,128}$", RegexOptions.IgnoreCase).Success ? null : "'" + text + "' is not a valid " + name + ".");
                 case "link-rel":
@@ -163,7 +164,7 @@ namespace Commons.Xml.Relaxng.Html
                 case "float-exp":
                     return CacheDatatype(name, text => Regex.Match(text, @"^-?\d+(\.\d+)?(e-?\d+)?$", RegexOptions.None).Success ? null : "'" + text + "' is not a valid " + name + " number.");
                 case "float-exp-positive":
-                    return CacheDatatype(name, text => Regex.Match(text, @"^(0*[1-9]\d*(\.\d+)?|(\d+(\.0*[1-9]\d*)?)(e-?\d+)?)$", RegexOptions.None).Success ? null : "'" + text + "' is not a valid " + name + " number.");
+                    return CacheDatatype(name, text => Regex.Match(text, @"^(0*[1-9]\d*(\.\d+)?|\d+\.0*[1-9]\d*)(e-?\d+)?$", RegexOptions.None).Success ? null : "'" + text + "' is not a valid " + name + " number.");
                 case "circle":
                     return CacheDatatype(name, text => Regex.Match(text, @"^-?\d+,-?\d+,\d+$", RegexOptions.None).Success ? null : "'" + text + "' is not a valid " + name + " number.");
                 case "rectangle":
@@ -171,9 +172,9 @@ namespace Commons.Xml.Relaxng.Html
                     {
                         // Values are trimmed before matching. Left must be less than right and top
                         // less than bottom: "0,0,10,10" passes, "5,0,5,10" fails.
-                        var m = Regex.Match(text.Trim(), @"^(-?\d+),(-?\d+),(-?\d+),(-?\d+)$", RegexOptions.None);
-                        // Parsing happens only after a match, but a digit run too long for int
-                        // makes int.Parse throw OverflowException.
+                        var m = Regex.Match(text.Trim(), @"^(-?\d{1,9}),(-?\d{1,9}),(-?\d{1,9}),(-?\d{1,9})$", RegexOptions.None);
+                        // Parsing happens only after a match, and nine digits at most always fit in
+                        // an int.
                         return m.Success && int.Parse(m.Groups[1].Value) < int.Parse(m.Groups[3].Value) && int.Parse(m.Groups[2].Value) < int.Parse(m.Groups[4].Value) ? null : "'" + text + "' is not a valid list of integers for a " + name + ".";
                     });
                 case "polyline":
