@@ -47,7 +47,7 @@ namespace Commons.Xml.Relaxng.Html
         {
             // Failures are raised as RelaxngException, so every datatype error surfaces as a
             // validation error.
-            throw new RelaxngException(message) { };
+            throw new RelaxngException(message);
         }
 
     }
@@ -63,7 +63,7 @@ namespace Commons.Xml.Relaxng.Html
         /// <summary>An errors checker for when lexical exceptions are found. Receive the text to validate and return an empty string when no error occured, or a error detail string.</summary>
         protected Func<string, string> simpleParse;
 
-        protected internal Html5DatatypeSimple(string name, Func<string, string> simpleParse) : base()
+        protected internal Html5DatatypeSimple(string name, Func<string, string> simpleParse)
         {
             this.name = name;
             this.simpleParse = simpleParse;

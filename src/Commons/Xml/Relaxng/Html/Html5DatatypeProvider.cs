@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text.RegularExpressions;
 using System.Net;
 
@@ -32,19 +30,19 @@ namespace Commons.Xml.Relaxng.Html
             // Lookup outside the lock takes the common cached path without locking; the lookup is
             // repeated under the lock so two threads asking for the same new name add only one
             // entry.
-            Html5DatatypeSimple newDatatype;
-            if (!html5SimpleDatatypesCache.TryGetValue(name, out newDatatype))
+            Html5DatatypeSimple datatype;
+            if (!html5SimpleDatatypesCache.TryGetValue(name, out datatype))
             {
                 lock (html5SimpleDatatypesCache)
                 {
-                    if (!html5SimpleDatatypesCache.TryGetValue(name, out newDatatype))
+                    if (!html5SimpleDatatypesCache.TryGetValue(name, out datatype))
                     {
-                        newDatatype = new Html5DatatypeSimple(name, simpleParse);
-                        html5SimpleDatatypesCache.TryAdd(name, newDatatype);
+                        datatype = new Html5DatatypeSimple(name, simpleParse);
+                        html5SimpleDatatypesCache.TryAdd(name, datatype);
                     }
                 }
             }
-            return newDatatype;
+            return datatype;
         }
 
         public override RelaxngDatatype GetDatatype(string name, string ns, RelaxngParamList parameters)
@@ -117,7 +115,7 @@ namespace Commons.Xml.Relaxng.Html
                             }
                         }
                         // "iri" must be absolute; "iri-ref" may also be relative.
-                        if (!Uri.IsWellFormedUriString(test, (name.Equals("iri", StringComparison.InvariantCultureIgnoreCase)) ? UriKind.Absolute : UriKind.RelativeOrAbsolute))
+                        if (!Uri.IsWellFormedUriString(test, name.Equals("iri", StringComparison.InvariantCultureIgnoreCase) ? UriKind.Absolute : UriKind.RelativeOrAbsolute))
                             return "'" + text.Substring(0, Math.Min(64, text.Length)) + "' is not a valid " + name + " address.";
                         return null;
                     });
