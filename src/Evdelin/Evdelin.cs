@@ -1,9 +1,6 @@
 using System;
 using System.Collections;
 using System.Windows.Forms;
-using System.Collections.Generic;
-using System.Xml.XPath;
-using Commons.Xml.Relaxng.Html;
 
 namespace Evdelin
 {

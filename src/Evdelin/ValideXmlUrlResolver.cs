@@ -201,9 +201,9 @@ namespace Evdelin {
 			StringBuilder schema= new StringBuilder("<schema xmlns=\"http://www.ascc.net/xml/schematron\">\n");
 			string nsSCH= "";
 			
-			MatchCollection namespaceRncSch= Regex.Matches(rnc,
+			MatchCollection matches= Regex.Matches(rnc,
 				@"\bnamespace\s+(\w+)\s*=\s*(?<st>[""'])(.+?)\k<st>");
-			foreach (Match ns in namespaceRncSch) {
+			foreach (Match ns in matches) {
 				schema.AppendLine("<ns prefix=\""+ns.Groups[1].Value+"\" uri=\""+ns.Groups[2].Value+"\"/>");
 				if (ns.Groups[2].Value == "http://www.ascc.net/xml/schematron") {
 					nsSCH= ns.Groups[1].Value+':';
@@ -211,9 +211,9 @@ namespace Evdelin {
 			}
 			schema.AppendLine("<pattern name=\"schematron\">");
 			
-			namespaceRncSch= Regex.Matches(rnc,
+			matches= Regex.Matches(rnc,
 				@"[\[\]]\s*"+nsSCH+@"rule\s*\[\s*context\s*=\s*(?<st>[""'])(.*?)\k<st>\s+"+nsSCH+@"(assert|report)\s*\[\s*test\s*=\s*(?<st>[""'])(.*?)\k<st>\s+(?<st>[""'])(.*?)\k<st>\s*\]");
-			foreach (Match rule in namespaceRncSch) {
+			foreach (Match rule in matches) {
 				schema.AppendLine("<rule context=\""+rule.Groups[1].Value+"\">\n<"+rule.Groups[2].Value+" test=\""+rule.Groups[3].Value+"\">\n"+rule.Groups[4].Value+"\n</"+rule.Groups[2].Value+">\n</rule>");
 			}
 			schema.AppendLine("</pattern>\n</schema>");
@@ -294,8 +294,7 @@ namespace Evdelin {
 			return new Uri(fileNameCompiled);
 		}
 		private static Uri DownloadSchema(string address, string fileName) {
-			int timeout= 100;
-			System.Threading.Thread.Sleep(timeout);
+			System.Threading.Thread.Sleep(100);
 			if (File.Exists(fileName) || !canDownload) {
 				return new Uri(fileName);
 			}
