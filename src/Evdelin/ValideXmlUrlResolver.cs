@@ -36,7 +36,8 @@ namespace Evdelin {
 					return DownloadSchema(CacheOriginalAddress(local), local);
 				}
 			} else if (relativeUri.StartsWith("http://") || relativeUri.StartsWith("https://")) {
-				string fileName= rootCache+EscapeFilename(new Uri(relativeUri).AbsoluteUri.Substring(relativeUri.IndexOf("://")+"://".Length));
+				string absolute= new Uri(relativeUri).AbsoluteUri;
+				string fileName= rootCache+EscapeFilename(absolute.Substring(absolute.IndexOf("://")+"://".Length));
 				if (Path.GetFileName(fileName) == "") {
 					fileName= fileName+"default.evdelin.xml";
 				}
@@ -96,7 +97,8 @@ namespace Evdelin {
 		}
 		internal Uri ResolveRdfs(string relativeUri, string precompile) {
 			if (relativeUri.StartsWith("http://")) {
-				string fileNameCompiled= rootCacheCompiled+Uri.UnescapeDataString(new Uri(relativeUri).AbsoluteUri.Substring("http://".Length).Replace('/','\\'));
+				string address= new Uri(relativeUri).AbsoluteUri.Substring("http://".Length);
+				string fileNameCompiled= rootCacheCompiled+Uri.UnescapeDataString(address.Replace('/','\\'));
 				if (Path.GetFileName(fileNameCompiled) == "") {
 					fileNameCompiled= fileNameCompiled+"default.evdelin.xsd";
 				} else {
@@ -105,7 +107,7 @@ namespace Evdelin {
 				if (File.Exists(fileNameCompiled)) {
 					return new Uri(fileNameCompiled);
 				}
-				string fileName= rootCache+EscapeFilename(new Uri(relativeUri).AbsoluteUri.Substring("http://".Length));
+				string fileName= rootCache+EscapeFilename(address);
 				if (Path.GetFileName(fileName) == "") {
 					fileName= fileName+"default.evdelin.xml";
 				}
@@ -174,7 +176,8 @@ namespace Evdelin {
 
 		internal Uri ResolveSchematron(string relativeUri, string schematronImplementation, string precompile) {
 			if (relativeUri.StartsWith("http://")) {
-				string fileNameCompiled= rootCacheCompiled+Uri.UnescapeDataString(new Uri(relativeUri).AbsoluteUri.Substring("http://".Length).Replace('/','\\'));
+				string address= new Uri(relativeUri).AbsoluteUri.Substring("http://".Length);
+				string fileNameCompiled= rootCacheCompiled+Uri.UnescapeDataString(address.Replace('/','\\'));
 				if (Path.GetFileNameWithoutExtension(fileNameCompiled) == "") {
 					fileNameCompiled= fileNameCompiled+"default.evdelin.xsl";
 				} else {
@@ -183,7 +186,7 @@ namespace Evdelin {
 				if (File.Exists(fileNameCompiled)) {
 					return new Uri(fileNameCompiled);
 				}
-				string fileName= rootCache+EscapeFilename(new Uri(relativeUri).AbsoluteUri.Substring("http://".Length));
+				string fileName= rootCache+EscapeFilename(address);
 				if (Path.GetFileName(fileName) == "") {
 					fileName= fileName+"default.evdelin.xml";
 				}
